@@ -4,7 +4,7 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Web.Http;
 using Selrezo.Was.Http;
-using Selrezo.Was.Project.ErpReport.Models.NaverWorksModels;
+using static Selrezo.Was.Project.ErpReport.Models.NaverWorksModels;
 using Selrezo.Was.Project.ErpReport.Service;
 using Selrezo.Was.src.Http;
 

@@ -30,8 +30,8 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
         /// 매장 발신번호 체크
         /// </summary>
         [HttpPost]
-        [Route("smsTelSendCheck/{P_CD_COMPANY}")]
-        public string SmsTelSendCheck(string P_CD_COMPANY)
+        [Route("smsTelSendCheck/{P_CD_COMPANY?}")]
+        public string SmsTelSendCheck(string P_CD_COMPANY = null)
         {
             // A route value overrides the CD_COMPANY header, so callers using the header alone
             // keep working.

@@ -1,6 +1,6 @@
 using Oracle.ManagedDataAccess.Client;
 using System;
-using Selrezo.Was.Project.ErpReport.Models.NaverWorksModels;
+using static Selrezo.Was.Project.ErpReport.Models.NaverWorksModels;
 using Selrezo.Was.Database;
 using Selrezo.Was.Extension;
 

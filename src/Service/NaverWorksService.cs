@@ -7,6 +7,7 @@ using Org.BouncyCastle.Security;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IdentityModel.Tokens.Jwt;
 using System.IO;
 using System.Net.Http;
@@ -32,6 +33,8 @@ namespace Selrezo.Was.Project.ErpReport.Service
         private static readonly ConcurrentDictionary<string, NaverWorksOptions> _configCache = new ConcurrentDictionary<string, Models.NaverWorksModels.NaverWorksOptions>();
         private static readonly HttpClient _httpClient = new HttpClient();
         private static readonly SemaphoreSlim _tokenLock = new SemaphoreSlim(1, 1);
+        private static readonly string _authBaseUrl = ConfigurationManager.AppSettings["NW_AuthBaseUrl"] ?? "https://auth.worksmobile.com";
+        private static readonly string _apiBaseUrl = ConfigurationManager.AppSettings["NW_ApiBaseUrl"] ?? "https://www.worksapis.com";
 
         public NaverWorksService(OracleDbHelper dbHelper1, OracleDbHelper dbHelper2)
         {
@@ -132,7 +135,7 @@ namespace Selrezo.Was.Project.ErpReport.Service
                     { "scope", "bot directory user" }
                 };
 
-                using (var request = new HttpRequestMessage(HttpMethod.Post, "https://auth.worksmobile.com/oauth2/v2.0/token"))
+                using (var request = new HttpRequestMessage(HttpMethod.Post, $"{_authBaseUrl}/oauth2/v2.0/token"))
                 {
                     request.Content = new FormUrlEncodedContent(parameters);
                     using (var response = await _httpClient.SendAsync(request).ConfigureAwait(false))
@@ -207,7 +210,7 @@ namespace Selrezo.Was.Project.ErpReport.Service
             var token = await GetAccessTokenAsync(clientId).ConfigureAwait(false);
 
             // The cursor is appended to the query exactly as given, without escaping.
-            var url = $"https://www.worksapis.com/v1.0/users?count=100{(string.IsNullOrEmpty(cursor) ? "" : $"&cursor={cursor}")}";
+            var url = $"{_apiBaseUrl}/v1.0/users?count=100{(string.IsNullOrEmpty(cursor) ? "" : $"&cursor={cursor}")}";
 
             using (var request = new HttpRequestMessage(HttpMethod.Get, url))
             {
@@ -236,7 +239,7 @@ namespace Selrezo.Was.Project.ErpReport.Service
                 throw new Exception($"채널 정보가 존재하지 않습니다: {botID} - {channelId}");
             }
 
-            var url = $"https://www.worksapis.com/v1.0/bots/{channelInfo.BOT_ID}/channels/{channelInfo.CHANNEL_ID_KEY}/messages";
+            var url = $"{_apiBaseUrl}/v1.0/bots/{channelInfo.BOT_ID}/channels/{channelInfo.CHANNEL_ID_KEY}/messages";
 
             return await SendBaseMessageAsync(clientId, url, msgContent).ConfigureAwait(false);
         }
@@ -254,7 +257,7 @@ namespace Selrezo.Was.Project.ErpReport.Service
             // before it is used in the URL.
             string targetUserId = _usCommDbHelper.GetUserKey(userId);
 
-            var url = $"https://www.worksapis.com/v1.0/bots/{botInfo.BOT_ID}/users/{targetUserId}/messages";
+            var url = $"{_apiBaseUrl}/v1.0/bots/{botInfo.BOT_ID}/users/{targetUserId}/messages";
 
             return await SendBaseMessageAsync(clientId, url, msgContent).ConfigureAwait(false);
         }

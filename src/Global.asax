@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="Selrezo.Was.Project.ErpReport.WebApiApplication" Language="C#" %>
