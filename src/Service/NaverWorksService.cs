@@ -209,8 +209,8 @@ namespace Selrezo.Was.Project.ErpReport.Service
         {
             var token = await GetAccessTokenAsync(clientId).ConfigureAwait(false);
 
-            // The cursor is appended to the query exactly as given, without escaping.
-            var url = $"{_apiBaseUrl}/v1.0/users?count=100{(string.IsNullOrEmpty(cursor) ? "" : $"&cursor={cursor}")}";
+            // The cursor is escaped, as it may hold reserved characters such as '+', '/' and '='.
+            var url = $"{_apiBaseUrl}/v1.0/users?count=100{(string.IsNullOrEmpty(cursor) ? "" : $"&cursor={Uri.EscapeDataString(cursor)}")}";
 
             using (var request = new HttpRequestMessage(HttpMethod.Get, url))
             {

@@ -46,14 +46,17 @@ app.MapPost("/oauth2/v2.0/token", (HttpRequest request) =>
     return Results.Json(new { access_token = token, token_type = "Bearer", expires_in = 86400, scope = form["scope"].ToString() });
 });
 
-// One page of users: count per page, cursor from the previous page's nextCursor.
+// One page of users: count per page, cursor from the previous page's nextCursor. A cursor is
+// opaque base64 text, as the real server's, e.g. "aWQ+OTk=" for "id>99" (after user 99).
 app.MapGet("/v1.0/users", (HttpRequest request, int? count, string cursor) =>
 {
     if (!Authorized(request)) return Error(401, "UNAUTHORIZED");
     var users = Tenant()["users"].AsArray();
-    int size = count ?? 100, start = int.TryParse(cursor, out var offset) ? offset : 0;
+    int size = count ?? 100, start = 0;
+    try { if (!string.IsNullOrEmpty(cursor)) start = int.Parse(Encoding.ASCII.GetString(Convert.FromBase64String(cursor)).Split('>')[1]) + 1; }
+    catch (Exception) { return Error(400, "INVALID_PARAMETER"); }
     var page = users.Skip(start).Take(size).Select(u => u.DeepClone()).ToArray();
-    var next = start + size < users.Count ? (start + size).ToString() : null;
+    var next = start + size < users.Count ? Convert.ToBase64String(Encoding.ASCII.GetBytes($"id>{start + size - 1}")) : null;
     return Results.Json(new JsonObject { ["users"] = new JsonArray(page), ["responseMetaData"] = new JsonObject { ["nextCursor"] = next } });
 });
 

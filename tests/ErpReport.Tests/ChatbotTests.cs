@@ -52,7 +52,7 @@ public class ChatbotTests
         Assert.Equal(100, first.Body.GetProperty("users").GetArrayLength());
         var cursor = first.Body.GetProperty("nextCursor").GetString();
 
-        var last = (await Post($"chatbot/userlist?cursor={cursor}", new() { ["NW-ClientId"] = client })).Body;
+        var last = (await Post($"chatbot/userlist?cursor={Uri.EscapeDataString(cursor)}", new() { ["NW-ClientId"] = client })).Body;
         Assert.Equal(50, last.GetProperty("users").GetArrayLength());
         Assert.Equal("user100", last.GetProperty("users")[0].GetProperty("userId").GetString());
         Assert.Equal(JsonValueKind.Null, last.GetProperty("nextCursor").ValueKind);
