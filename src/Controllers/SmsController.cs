@@ -208,11 +208,11 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
                                      AND YN_CONFIRM = 'Y'
                                 ";
 
-            // Mode "1" filters only by company and number; any value other than "1" or "2" also
+            // Mode "1" accepts only a registration for this shop; any value other than "1" or "2"
             // adds no shop filter.
             if(TP_CONFIRM == "1")
             {
-                //매장별 조회 추가 조건 없음.
+                sqlConfirm += @" AND CD_SHOP = :CD_SHOP ";
             } else if(TP_CONFIRM == "2")
             {
                 // Mode "2" accepts a registration for this shop, or a company-wide one marked

@@ -38,7 +38,8 @@ public class SmsTests
 
         Assert.Equal("N", await Confirm(noSms, "S1", "1", "021234567"));
         Assert.Equal("Y2", await Confirm(notChecking, "S1", "1", "021234567"));
-        Assert.Equal("Y1", await Confirm(checking, "S9", "1", "02-123-4567"));
+        Assert.Equal("Y1", await Confirm(checking, "S1", "1", "02-123-4567"));
+        Assert.Equal("N1", await Confirm(checking, "S9", "1", "021234567"));
         Assert.Equal("N1", await Confirm(checking, "S9", "2", "021234567"));
         Assert.Equal("Y1", await Confirm(checking, "S9", "2", "02-9999-8888"));
         Assert.Equal("N1", await Confirm(checking, "S2", "1", "0311112222"));
