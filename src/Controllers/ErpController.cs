@@ -154,7 +154,7 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
                                     response.body.Add(row);
                                 }
                             }
-                            else if (reader == null || string.IsNullOrEmpty(OUT_MSG))
+                            else
                             {
                                 response.statusCode = 210;
                                 response.statusMessage = string.IsNullOrEmpty(OUT_MSG) ? "조회된 자료가 없습니다. (No Such Data)" : OUT_MSG;
@@ -177,12 +177,13 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
                         });
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // On any exception the caller sees only OUT_MSG, which is empty if the failure
-                // happened before the procedure returned. The exception text is not exposed.
-                response.statusMessage = OUT_MSG;
+                // On any exception the caller gets HTTP 400 with OUT_MSG, or with the exception
+                // text if the failure happened before the procedure returned.
+                response.statusMessage = string.IsNullOrEmpty(OUT_MSG) ? ex.Message : OUT_MSG;
                 response.statusCode = 210;
+                return CreateResponse(HttpStatusCode.BadRequest, response);
             }
 
             return CreateResponse(HttpStatusCode.OK, response);
@@ -391,8 +392,8 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
 
             try
             {
-                // The three inserts run in separate transactions. If a later insert fails, the
-                // rows already written stay in place, and the caller gets HTTP 400 with the
+                // The three inserts run in one transaction. If a later insert fails, the rows
+                // already written are rolled back, and the caller gets HTTP 400 with the
                 // exception text.
                 _galviLorDbHelper.ExecuteWithTransaction(exec => {
                     exec.NonQuery(@" INSERT INTO ASBOARD_DET
@@ -425,9 +426,7 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
                         param.Add(":DS_TITLE", OracleDbType.Varchar2).Value = DS_TITLE;
                         param.Add(":CD_REGISTER", OracleDbType.Varchar2).Value = CD_REGISTER;
                     });
-                });
 
-                _galviLorDbHelper.ExecuteWithTransaction(exec => {
                     exec.NonQuery(@" INSERT INTO ASBOARD_PROCESS
                                        ( CD_COMPANY
                                        , CD_BOARD
@@ -448,9 +447,7 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
                         param.Add(":NO_BOARD", OracleDbType.Int32).Value = NO_BOARD;
                         param.Add(":CD_REGISTER", OracleDbType.Varchar2).Value = CD_REGISTER;
                     });
-                });
 
-                _galviLorDbHelper.ExecuteWithTransaction(exec => {
                     exec.NonQuery(@" INSERT INTO ASBOARD_CONTENT
                                        ( CD_COMPANY
                                        , CD_BOARD
