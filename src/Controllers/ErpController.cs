@@ -36,7 +36,6 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
         [Route("RALVARIX/SaleInfo")]
         public HttpResponseMessage SaleInfo()
         {            
-            var API_KEY = HttpContext.Current.Request.Headers.Get("API_KEY");
             // This header is read through the Web API request, while its neighbours go through
             // HttpContext.Current. Both read the same incoming headers.
             var CD_COMPANY = Request.Headers.Get("CD_COMPANY");
@@ -198,13 +197,11 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
         [Route("tagReceiveStyleInfo")] 
         public HttpResponseMessage tagReceiveStyleInfo()
         {
-            var API_KEY = Request.Headers.Get("API_KEY");
             var CD_COMPANY = Request.Headers.Get("CD_COMPANY");
             var CD_STYLE = Request.Headers.Get("CD_STYLE");
             var DS_DEGREE = Request.Headers.Get("DS_DEGREE");
 
             var sqlString = "";
-            bool updated = false;
 
             // validationMessage is never set before this check, so the error block below does not
             // run as written.
@@ -220,7 +217,6 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
                 return CreateResponse(HttpStatusCode.OK, errorResponse);
             }
 
-            updated = false;
             validationMessage = "";
 
             // For any other company, sqlString stays empty and is handed to TrySql as is. The
@@ -364,8 +360,6 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
 
             string sqlString = "";
             int NO_BOARD = 0;
-
-            bool updated = false;
             
             // The sequence value becomes the ticket number and the reference number. Each call
             // consumes one value even if the later inserts fail, so ticket numbers can have gaps.
@@ -374,7 +368,7 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
             {
                 _galviLorDbHelper.Execute(exec =>
                 {
-                    updated = exec.TrySql(sqlString, out var reader);
+                    exec.TrySql(sqlString, out var reader);
                     // The loop keeps the last value read. With a single-row DUAL select, that is
                     // the one sequence value.
                     do

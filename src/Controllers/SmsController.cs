@@ -22,11 +22,6 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
     public class SmsController : UsApiController
     {
         /// <summary>
-        /// The controller's methods all read this value into a local.
-        /// </summary>
-        private const string G_universalApiKey = "ERPTESTAPIKEY";
-
-        /// <summary>
         /// 매장 발신번호 체크
         /// </summary>
         [HttpPost]
@@ -35,9 +30,6 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
         {
             // A route value overrides the CD_COMPANY header, so callers using the header alone
             // keep working.
-            string result = "";
-
-            string x_api_key = G_universalApiKey;
 			//구버전 대비
 			string CD_COMPANY = this.Request.Headers.Get("CD_COMPANY");
             if (!string.IsNullOrEmpty(P_CD_COMPANY))
@@ -54,7 +46,6 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
                              WHERE CD_COMPANY = :CD_COMPANY
                           ";
 
-            bool executeReader = false;
             string YN_SEND_TEL_CHK = "";
 			try
 			{
@@ -70,7 +61,7 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
                     };
 
                     // The single aggregate row is read into YN_SEND_TEL_CHK, which starts empty.
-                    executeReader = exec.TrySql(sqlString, param, out reader);
+                    exec.TrySql(sqlString, param, out reader);
 
                     do
                     {
@@ -78,7 +69,7 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
                     } while (reader.Read());
                 });
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // Any database error is reported as "N", meaning the sender number is not checked,
                 // instead of failing the request.
@@ -95,11 +86,8 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
         [Route("smsConfirm")]
         public HttpResponseMessage SmsConfirm()
         {
-            string result = "";
-
             // The company comes only from the header here; the shop, mode, callback number and
             // check flag come from headers too.
-            string x_api_key = G_universalApiKey;
 			//구버전 대비
 			string CD_COMPANY = this.Request.Headers.Get("CD_COMPANY");
             string CD_SHOP = HttpContext.Current.Request.Headers.Get("CD_SHOP");
@@ -132,7 +120,6 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
                              WHERE CD_COMPANY = :CD_COMPANY
                           ";
 
-            bool executeReader = false;
             string YN_MMS_USE = "";
             try
             {
@@ -147,7 +134,7 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
                         param_.Add("CD_COMPANY", CD_COMPANY);
                     };
 
-                    executeReader = exec.TrySql(sqlString, param, out reader);
+                    exec.TrySql(sqlString, param, out reader);
 
                     do
                     {
@@ -237,7 +224,7 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
                         param_.Add("CD_SHOP", CD_SHOP);
                     };
 
-                    executeReader = exec.TrySql(sqlConfirm, param, out reader);                    
+                    exec.TrySql(sqlConfirm, param, out reader);                    
 
                     do
                     {

@@ -37,7 +37,7 @@ namespace Selrezo.Was.Project.ErpReport.Extension
                         return reader["USER_API_KEY"].ToString();
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
                 finally
