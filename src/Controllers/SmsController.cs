@@ -120,7 +120,7 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
                              WHERE CD_COMPANY = :CD_COMPANY
                           ";
 
-            string YN_MMS_USE = "";
+            string YN_SMS_USE = "";
             try
             {
                 _usSoftDbHelper.Execute((exec) =>
@@ -138,7 +138,7 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
 
                     do
                     {
-                        YN_MMS_USE = reader.Get<string>("YN_SMS_USE");
+                        YN_SMS_USE = reader.Get<string>("YN_SMS_USE");
                     } while (reader.Read());
                 });
             }
@@ -152,7 +152,7 @@ namespace Selrezo.Was.Project.ErpReport.Controllers
             }
 
             // Result "N" means no messaging contract; later checks are skipped.
-            if (string.Equals(YN_MMS_USE, "N"))
+            if (string.Equals(YN_SMS_USE, "N"))
             {
                 response.statusCode = 200;
                 response.reslutCode = "N";

@@ -30,16 +30,16 @@ namespace Selrezo.Was.Project.ErpReport.Service
 
         private static readonly ConcurrentDictionary<string, string> _cachedTokens = new ConcurrentDictionary<string, string>();
         private static readonly ConcurrentDictionary<string, DateTime> _tokenExpireTimes = new ConcurrentDictionary<string, DateTime>();
-        private static readonly ConcurrentDictionary<string, NaverWorksOptions> _configCache = new ConcurrentDictionary<string, Models.NaverWorksModels.NaverWorksOptions>();
+        private static readonly ConcurrentDictionary<string, NaverWorksOptions> _configCache = new ConcurrentDictionary<string, NaverWorksOptions>();
         private static readonly HttpClient _httpClient = new HttpClient();
         private static readonly SemaphoreSlim _tokenLock = new SemaphoreSlim(1, 1);
         private static readonly string _authBaseUrl = ConfigurationManager.AppSettings["NW_AuthBaseUrl"] ?? "https://auth.worksmobile.com";
         private static readonly string _apiBaseUrl = ConfigurationManager.AppSettings["NW_ApiBaseUrl"] ?? "https://www.worksapis.com";
 
-        public NaverWorksService(OracleDbHelper dbHelper1, OracleDbHelper dbHelper2)
+        public NaverWorksService(OracleDbHelper clientDbHelper, OracleDbHelper usCommDbHelper)
         {
-            _clientDbHelper = dbHelper1;
-            _usCommDbHelper = dbHelper2;
+            _clientDbHelper = clientDbHelper;
+            _usCommDbHelper = usCommDbHelper;
         }
 
         #region Time ICNS_USER_APP_INFO 자주변경되지 않는 정보 DB조회 없이 참조하도록 캐싱
